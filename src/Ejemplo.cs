@@ -115,7 +115,7 @@ internal static class Ejemplo
                 {
                     // Weighed items get 0.25 to 1.75 kg at three decimals. Pieces get 1 to 3. For
                     // example, 1.234 kg at 2800 cents gives an amount of 3455.
-                    var cant = p.Uni == "kg" ? Math.Round((decimal)(rnd.NextDouble() * 1.5 + 0.25), 3) : (decimal)rnd.Next(1, 4);
+                    var cant = p.Uni == "kg" ? Math.Round((decimal)(rnd.NextDouble() * 1.5 + 0.25), 3) : rnd.Next(1, 4);
                     var imp = (long)Math.Round(p.Precio * cant);
                     return (p, cant, imp);
                 }).ToList();
